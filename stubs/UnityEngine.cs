@@ -71,7 +71,6 @@ namespace UnityEngine
     {
         static readonly List<Object> live = new List<Object>();
         bool destroyed;
-        public string name;
 
         protected Object() => live.Add(this);
 
@@ -117,11 +116,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public Transform transform { get; }
 
-        public GameObject(string name)
-        {
-            this.name = name;
-            transform = AddComponent<Transform>();
-        }
+        public GameObject(string name) => transform = AddComponent<Transform>();
 
         /// <summary>
         /// Puts the component on this object, then calls its Awake.
