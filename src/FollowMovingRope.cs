@@ -94,17 +94,17 @@ static class RopeRelativeBodyDrag
             ___character.data.currentRagdollControll);
         // Retention drag higher than the effective drag gives back the gap times the current
         // velocity.
-        if (input.TryLaunchRetention(effectiveDrag, out float watchdogDrag))
+        if (input.TryLaunchRetention(effectiveDrag, out float retentionDrag))
         {
             // Restore the part of the velocity removed beyond the retention drag.
             if (__instance.Rig && !__instance.Rig.isKinematic)
                 __state = __instance.Rig.linearVelocity *
-                    Mathf.Max(0f, watchdogDrag - effectiveDrag);
+                    Mathf.Max(0f, retentionDrag - effectiveDrag);
         }
-        else if (input.TryCarrierVelocity(out Vector3 graceVelocity))
+        else if (input.TryCarrierVelocity(out Vector3 carrierVelocity))
         {
             // Otherwise carry along the reported rope motion.
-            __state = graceVelocity * (1f - effectiveDrag);
+            __state = carrierVelocity * (1f - effectiveDrag);
         }
     }
     /// <summary>
