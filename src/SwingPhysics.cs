@@ -105,8 +105,8 @@ static class SwingPhysics
         }
 
         // Velocities are measured relative to the anchor so a moving anchor is not damped.
-        Vector3 ropeVelocity = segments[0].TryGetComponent<Rigidbody>(out Rigidbody hub)
-            ? hub.linearVelocity : Vector3.zero;
+        Vector3 anchorVelocity = segments[0].TryGetComponent<Rigidbody>(out Rigidbody anchorBody)
+            ? anchorBody.linearVelocity : Vector3.zero;
         for (int segment = 1; segment < segments.Count; segment++)
         {
             if (!segments[segment].TryGetComponent<Rigidbody>(out Rigidbody body) || body.isKinematic)
@@ -124,17 +124,17 @@ static class SwingPhysics
             driveSum = Vector3.ClampMagnitude(driveSum, 1.5f * reachScale);
             Vector3 radial = body.worldCenterOfMass - segments[0].position;
             if (radial.sqrMagnitude < 0.0625f) radial = segments[segment].up;
-            Vector3 positionTangent = radial.normalized;
-            Vector3 relativeVelocity = body.linearVelocity - ropeVelocity;
-            Vector3 tangentVelocity = Vector3.ProjectOnPlane(relativeVelocity, positionTangent);
+            Vector3 radialDirection = radial.normalized;
+            Vector3 relativeVelocity = body.linearVelocity - anchorVelocity;
+            Vector3 tangentVelocity = Vector3.ProjectOnPlane(relativeVelocity, radialDirection);
 
             Vector3 control = -tangentVelocity * RopeSwing.CoastDamping.Value;
             if (driveSum.sqrMagnitude >= 0.0001f)
             {
                 // Damps the tangential velocity perpendicular to the drive, leaving motion along
                 // it.
-                Vector3 driveDirection = Vector3.ProjectOnPlane(tangentVelocity, driveSum.normalized);
-                control -= driveDirection * RopeSwing.SteeringDamping.Value;
+                Vector3 crossVelocity = Vector3.ProjectOnPlane(tangentVelocity, driveSum.normalized);
+                control -= crossVelocity * RopeSwing.SteeringDamping.Value;
             }
             // Total damping acceleration is capped at 4.
             control = Vector3.ClampMagnitude(control, 4f);
@@ -150,14 +150,14 @@ static class SwingPhysics
             // limit.
             float reached = Mathf.InverseLerp(capacity * 0.65f, capacity,
                 Mathf.Max(0f, alongTangent));
-            float control01 = 1f - Mathf.SmoothStep(0f, 1f, reached);
+            float driveFactor = 1f - Mathf.SmoothStep(0f, 1f, reached);
             // Motion already along the drive raises it by up to PumpBoost at half the limit, so
             // pumping builds.
             float growth = 1f + RopeSwing.PumpBoost.Value *
                 Mathf.Clamp01(alongTangent / (capacity * 0.5f));
             // Woken so a sleeping segment responds to the force.
             body.WakeUp();
-            body.AddForce(driveSum * (RopeSwing.Acceleration.Value * control01 * growth),
+            body.AddForce(driveSum * (RopeSwing.Acceleration.Value * driveFactor * growth),
                 ForceMode.Acceleration);
         }
     }
