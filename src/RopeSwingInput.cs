@@ -322,12 +322,12 @@ public class RopeSwingInput : MonoBehaviourPun
             int ropeId = climbing ? character.data.heldRope.photonView.ViewID : 0;
             // Send a 0.05 s heartbeat while climbing, and also send on a rope change or when input
             // moves by more than 0.2 (sqrMagnitude 0.04).
-            bool properChange = climbing && (Time.unscaledTime >= nextSend ||
-                                            ropeId != lastSentRopeId ||
-                                            (local - lastSentInput).sqrMagnitude > 0.04f);
+            bool climbUpdate = climbing && (Time.unscaledTime >= nextSend ||
+                                           ropeId != lastSentRopeId ||
+                                           (local - lastSentInput).sqrMagnitude > 0.04f);
             // One final message with zero input and rope id 0 tells others the climb ended.
             bool endClimb = !climbing && sentClimbing;
-            if (PhotonNetwork.InRoom && (properChange || endClimb))
+            if (PhotonNetwork.InRoom && (climbUpdate || endClimb))
             {
                 photonView.RPC(nameof(RopeSwingInputRpc), RpcTarget.Others, local, ropeId, climbing ? character.data.ropePercent : 0f);
                 nextSend = Time.unscaledTime + 0.05f;
